@@ -147,4 +147,47 @@ namespace RalteroSoftAp
         public DOT11_SSID hostedNetworkSSID;
         public UInt32 dwMaxNumberOfPeers;
     }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct WLAN_HOSTED_NETWORK_STATUS
+    {
+        public WLAN_HOSTED_NETWORK_STATE HostedNetworkState;
+        public Guid IPDeviceID;
+        public DOT11_MAC_ADDRESS wlanHostedNetworkBSSID;
+        public UInt32 dot11PhyType;
+        public UInt32 ulChannelFrequency;
+        public UInt32 dwNumberOfPeers;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
+        public WLAN_HOSTED_NETWORK_PEER_STATE[] PeerList;
+    }
+
+    public static class WlanApi
+    {
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanOpenHandle(UInt32 dwClientVersion, IntPtr pReserved, out UInt32 pdwNegotiatedVersion, ref IntPtr phClientHandle);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanCloseHandle(IntPtr hClientHandle, IntPtr pReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkInitSettings(IntPtr hClientHandle, out WLAN_HOSTED_NETWORK_REASON pFailReason, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkSetProperty(IntPtr hClientHandle, WLAN_HOSTED_NETWORK_OPCODE OpCode, UInt32 dwDataSize, IntPtr pvData, out WLAN_HOSTED_NETWORK_REASON pFailReason, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkSetSecondaryKey(IntPtr hClientHandle, UInt32 dwKeyLength, [MarshalAs(UnmanagedType.LPStr)] string pucKeyData, bool bIsPassPhrase, bool bPersistent, out WLAN_HOSTED_NETWORK_REASON pFailReason, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkForceStart(IntPtr hClientHandle, out WLAN_HOSTED_NETWORK_REASON pFailReason, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkForceStop(IntPtr hClientHandle, out WLAN_HOSTED_NETWORK_REASON pFailReason, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkQueryStatus(IntPtr hClientHandle, out IntPtr ppWlanHostedNetworkStatus, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern UInt32 WlanHostedNetworkQueryProperty(IntPtr hClientHandle, WLAN_HOSTED_NETWORK_OPCODE OpCode, out UInt32 pdwDataSize, out IntPtr ppvData, out WLAN_OPCODE_VALUE_TYPE pWlanOpcodeValueType, IntPtr pvReserved);
+    }
 }

@@ -259,5 +259,28 @@ namespace RalteroSoftAp{
 		}
 	}
 
+	public class WlanStatus{
+		private WLAN_HOSTED_NETWORK_STATUS _status;
+
+		public WlanStatus(WLAN_HOSTED_NETWORK_STATUS status){
+			_status = status;
+		}
+
+		public string BSSID{
+			get{
+				if (_status.wlanHostedNetworkBSSID.ucDot11MacAddress == null) {
+					return "";
+				}
+				return BitConverter.ToString(_status.wlanHostedNetworkBSSID.ucDot11MacAddress).Replace("-", "");
+			}
+		}
+
+		public Guid deviceGuid{
+			get{
+				return _status.IPDeviceID;
+			}
+		}
+	}
+
 
 }
