@@ -9,7 +9,7 @@ namespace SolriTor
         private CmdServer cmdServer = null;
         public SolriTor()
         {
-            loggers.loger.CreateInstance("SolriTor", System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\') + "\\Log");
+            loggers.loger.CreateInstance("SolriTor", System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Log"));
             loggers.loger.Instance.Info("SolriTor() Start");
             this.ServiceName = CmdServer.SERVICE_NAME;
             this.CanStop = true;

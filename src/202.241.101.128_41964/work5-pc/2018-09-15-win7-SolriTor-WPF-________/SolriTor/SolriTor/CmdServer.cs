@@ -48,7 +48,7 @@ namespace SolriTor
             loggers.loger.Instance.Info("CmdServer.Start()");
 
             String cPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-            int nPos = cPath.LastIndexOf("\\");
+            int nPos = cPath.LastIndexOf(Path.DirectorySeparatorChar);
             String directory = cPath.Substring(0, nPos);
             Directory.SetCurrentDirectory(directory);
 

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SolriTor.Tests
+{
+    /// <summary>
+    /// starts CmdServer as SolriTor.OnStart does, and stops it when the tests are done.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        private CmdServer server = new CmdServer();
+
+        public ServerFixture()
+        {
+            loggers.loger.CreateInstance("SolriTor.Tests", Path.Combine(Path.GetTempPath(), "SolriTor.Tests"));
+            server.Start();
+            DateTime deadline = DateTime.Now.AddSeconds(20);
+            while (true)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", CmdServer.SERVICE_PORT).Close();
+                    return;
+                }
+                catch (SocketException)
+                {
+                    if (DateTime.Now > deadline)
+                    {
+                        throw;
+                    }
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+        }
+    }
+
+    public class CmdServerTests : IClassFixture<ServerFixture>
+    {
+        private static byte[] Packet(JObject cmd)
+        {
+            byte[] pkt;
+            CmdServer.JObjectToBytes(cmd, out pkt);
+            return pkt;
+        }
+
+        /// <summary>
+        /// sends one packet; returns the reply, or null when the server closes without one.
+        /// </summary>
+        private static JObject Send(byte[] pkt)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", CmdServer.SERVICE_PORT))
+            {
+                client.ReceiveTimeout = 60000;
+                NetworkStream stream = client.GetStream();
+                stream.Write(pkt, 0, CmdServer.PKT_LEN);
+                client.Client.Shutdown(SocketShutdown.Send);
+
+                byte[] buf = new byte[CmdServer.PKT_LEN];
+                int read = 0;
+                while (read < buf.Length)
+                {
+                    int n = stream.Read(buf, read, buf.Length - read);
+                    if (n <= 0)
+                    {
+                        break;
+                    }
+                    read += n;
+                }
+                if (read == 0)
+                {
+                    return null;
+                }
+                JObject result;
+                Assert.True(CmdServer.BytesToJObject(buf, out result));
+                return result;
+            }
+        }
+
+        private static JObject Send(JObject cmd)
+        {
+            return Send(Packet(cmd));
+        }
+
+        private static void AssertResult(JObject result, int code, string msg)
+        {
+            Assert.Equal(code, (int)result[CmdServer.RESULT_KEY]);
+            Assert.Equal(msg, (string)result[CmdServer.MSG_KEY]);
+        }
+
+        [Fact]
+        public void ResetNetworkAndProtocolErrors()
+        {
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_RESET_NETWORK } }), CmdServer.RESULT_OK, "reset network ok");
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, 99 } }), CmdServer.RESULT_ERR, "not implement");
+            AssertResult(Send(new JObject { { CmdServer.SSID_KEY, "x" } }), CmdServer.RESULT_ERR, "no CMD");
+
+            byte[] pkt = Packet(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_RESET_NETWORK } });
+            BitConverter.GetBytes(CmdServer.PRO_MAGIC + 1).CopyTo(pkt, 0);
+            AssertResult(Send(pkt), CmdServer.RESULT_ERR, "parse packet error");
+        }
+    }
+}
