@@ -351,7 +351,7 @@ namespace SolriTor
             try
             {
                 loggers.loger.Instance.Error("start hotspot 3==StartDHCPService");
-                isConnectSuccess = StartDHCPService();
+                StartDHCPService();
 
                 loggers.loger.Instance.Error("start hotspot 4==StartHostedNetwork");
                 errCode = RalteroSoftAp.WlanController.Instance().StartHostedNetwork(ssid, pass);
