@@ -16,7 +16,10 @@ namespace SolriTor.SimpleDhcp
         public DhcpProtocol() {
             
             this.Config = new DhcpConfigure();
+            _recycleTimer.Interval = DhcpConfigure.DEFAULT_RECYCLE_INTERVAL;
         }
+
+        public Timer RecycleTimer { get { return _recycleTimer; } }
 
         public void Recycle(DateTime now)
         {

@@ -22,6 +22,7 @@ namespace SolriTor.SimpleDhcp
         {
             _service.DoWork += new DoWorkEventHandler(Listener);
             _service.WorkerSupportsCancellation = true;
+            _protocol.RecycleTimer.Elapsed += ElapsedEventHandler;
         }
 
         public void ElapsedEventHandler(object sender, ElapsedEventArgs e)
@@ -34,6 +35,7 @@ namespace SolriTor.SimpleDhcp
         {
             try
             {
+                _protocol.RecycleTimer.Start();
                 if (!_service.IsBusy)
                 {
                     _service.RunWorkerAsync();
@@ -49,6 +51,7 @@ namespace SolriTor.SimpleDhcp
         {
             try
             {
+                _protocol.RecycleTimer.Stop();
                 if (_service.IsBusy)
                 {
                     _service.CancelAsync();
