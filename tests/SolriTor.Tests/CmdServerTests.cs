@@ -108,5 +108,68 @@ namespace SolriTor.Tests
             BitConverter.GetBytes(CmdServer.PRO_MAGIC + 1).CopyTo(pkt, 0);
             AssertResult(Send(pkt), CmdServer.RESULT_ERR, "parse packet error");
         }
+
+        private static void StartDhcp()
+        {
+            DhcpConfig config = new DhcpConfig();
+            config.listenon = "127.0.0.1";
+            DhcpService.StartService(config);
+        }
+
+        [Fact]
+        public void StopHotspotStopsTheDhcpService()
+        {
+            StartDhcp();
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_STOP_HOTSPOT } }), CmdServer.RESULT_OK, "stop hostednetwork ok");
+            Assert.False(DhcpService.IsRunning());
+            DhcpTests.WaitDhcpStopped();
+        }
+
+        [Fact]
+        public void StopHotspotWithNoResultFlagGetsNoReply()
+        {
+            StartDhcp();
+            Assert.Null(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_STOP_HOTSPOT }, { CmdServer.CMD_NO_RESULT, 1 } }));
+            Assert.False(DhcpService.IsRunning());
+            DhcpTests.WaitDhcpStopped();
+        }
+
+        [Fact]
+        public void InstallUpdateThroughCmdClient()
+        {
+            string path = Path.GetTempFileName();
+            Assert.True(CmdClient.Instance.InstallUpdate(path));
+            File.Delete(path);
+            Assert.False(CmdClient.Instance.InstallUpdate(path));
+        }
+
+        [Fact]
+        public void SetStaticIp()
+        {
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_SET_STATIC_IP }, { CmdServer.IP_ADDRESS, "127.0.0.1" }, { CmdServer.INTERFACE_NAME_KEY, "lo" } }),
+                CmdServer.RESULT_OK, "SetStaticIP() ok");
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_SET_STATIC_IP }, { CmdServer.IP_ADDRESS, "127.0.0.1" }, { CmdServer.INTERFACE_NAME_KEY, "no-such-nic" } }),
+                CmdServer.RESULT_ERR, "SetStaticIP() error");
+        }
+
+        [Fact]
+        public void SetDynamicIpForAMissingAdapterFails()
+        {
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_SET_DYNAMIC_IP }, { CmdServer.INTERFACE_NAME_KEY, "no-such-nic" } }),
+                CmdServer.RESULT_ERR, "SetDynamicIP() error");
+        }
+
+        [Fact]
+        public void SetWlanIntfForAMissingInterfaceFails()
+        {
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_SET_WLAN_INTF }, { CmdServer.INTERFACE_NAME_KEY, "no-such-nic" }, { CmdServer.OP_CODE, 1 }, { CmdServer.OP_DATA, 1 } }),
+                CmdServer.RESULT_ERR, "SetWlanIntf() error");
+        }
+
+        [Fact]
+        public void AutoRepair()
+        {
+            AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_AUTO_REPAIR } }), CmdServer.RESULT_OK, "ResetEnvironment() end");
+        }
     }
 }
