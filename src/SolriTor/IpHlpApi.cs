@@ -10,7 +10,6 @@ namespace SolriTor
     {
         public enum FAMILY : uint
         {
-            AF_UNSPEC = 0,
             AF_INET = 2,
             AF_INET6 = 23
         }
@@ -42,7 +41,7 @@ namespace SolriTor
             public string FriendlyName;
         }
 
-        // the SDK's IP_ADAPTER_UNICAST_ADDRESS, up to its SOCKET_ADDRESS
+        // the SDK's IP_ADAPTER_UNICAST_ADDRESS, up to its SOCKET_ADDRESS's sockaddr pointer
         [StructLayout(LayoutKind.Sequential)]
         private struct NATIVE_UNICAST_ADDRESS
         {
@@ -50,7 +49,6 @@ namespace SolriTor
             public uint Flags;
             public IntPtr Next;
             public IntPtr lpSockaddr;
-            public int iSockaddrLength;
         }
 
         private const uint ERROR_BUFFER_OVERFLOW = 111;
