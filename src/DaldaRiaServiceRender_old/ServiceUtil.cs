@@ -703,7 +703,7 @@ namespace SolriTor
                         Process[] pro = Process.GetProcessesByName("Raltero");
                         foreach (Process p in pro)
                         {
-                            if (p.StartInfo.FileName.Contains("Raltero.exe"))
+                            if (p.MainModule.FileName.Contains("Raltero.exe"))
                             {
                                 isExistServicePro = true;
                                 break;
@@ -714,6 +714,7 @@ namespace SolriTor
                             Thread.Sleep(500);
                         }
                     } while (isExistServicePro);
+                    Process.Start(path);
                 }
                 catch (Exception e)
                 {

@@ -229,7 +229,12 @@ namespace SolriTor
                 stream.Flush();
 
                 pkt = new byte[CmdServer.PKT_LEN];
-                stream.Read(pkt, 0, CmdServer.PKT_LEN);
+                int read = 0;
+                int n;
+                while (read < CmdServer.PKT_LEN && (n = stream.Read(pkt, read, CmdServer.PKT_LEN - read)) > 0)
+                {
+                    read += n;
+                }
 
                 bool ret = CmdServer.BytesToJObject(pkt, out result);
                 if (!ret)

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -134,13 +136,69 @@ namespace SolriTor.Tests
             DhcpTests.WaitDhcpStopped();
         }
 
-        [Fact]
-        public void InstallUpdateThroughCmdClient()
+        private static void Run(string file, string args)
         {
-            string path = Path.GetTempFileName();
-            Assert.True(CmdClient.Instance.InstallUpdate(path));
-            File.Delete(path);
-            Assert.False(CmdClient.Instance.InstallUpdate(path));
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// writes an executable script that writes the returned marker file.
+        /// </summary>
+        private static string UpdatePackage(out string path)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            path = Path.Combine(dir, "update.sh");
+            string marker = Path.Combine(dir, "installed");
+            File.WriteAllText(path, "#!/bin/sh\necho ok > " + marker + "\n");
+            Run("chmod", "+x " + path);
+            return marker;
+        }
+
+        private static bool WaitFor(string file, int seconds)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(seconds);
+            while (!File.Exists(file) && DateTime.Now < deadline)
+            {
+                Thread.Sleep(100);
+            }
+            return File.Exists(file);
+        }
+
+        [Fact]
+        public void InstallUpdateThroughOneCmdClientStartsThePackage()
+        {
+            string path;
+            string marker = UpdatePackage(out path);
+            CmdClient client = CmdClient.Instance;
+            Assert.True(client.InstallUpdate(path));
+            Assert.True(client.InstallUpdate(path));
+            Assert.False(client.InstallUpdate(path + ".missing"));
+            Assert.True(WaitFor(marker, 10));
+        }
+
+        [Fact]
+        public void InstallUpdateWaitsWhileRalteroRuns()
+        {
+            string path;
+            string marker = UpdatePackage(out path);
+            string raltero = Path.Combine(Path.GetDirectoryName(path), "Raltero.exe");
+            File.Copy("/bin/sleep", raltero);
+            Process app = Process.Start(new ProcessStartInfo(raltero, "60") { UseShellExecute = false });
+            try
+            {
+                Assert.True(CmdClient.Instance.InstallUpdate(path));
+                Assert.False(WaitFor(marker, 2));
+            }
+            finally
+            {
+                app.Kill();
+                app.WaitForExit();
+            }
+            Assert.True(WaitFor(marker, 10));
         }
 
         [Fact]
