@@ -35,7 +35,7 @@ namespace SolriTor.Tests
                     {
                         throw;
                     }
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
             }
         }
@@ -136,14 +136,6 @@ namespace SolriTor.Tests
             DhcpTests.WaitDhcpStopped();
         }
 
-        private static void Run(string file, string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
-            {
-                p.WaitForExit();
-            }
-        }
-
         /// <summary>
         /// writes an executable script that writes the returned marker file.
         /// </summary>
@@ -154,7 +146,7 @@ namespace SolriTor.Tests
             path = Path.Combine(dir, "update.sh");
             string marker = Path.Combine(dir, "installed");
             File.WriteAllText(path, "#!/bin/sh\necho ok > " + marker + "\n");
-            Run("chmod", "+x " + path);
+            Process.Start("chmod", "+x " + path).WaitForExit();
             return marker;
         }
 
