@@ -14,7 +14,7 @@ namespace SolriTor.SimpleDhcp
         public DhcpParms(DhcpParms x)
         {
             state = x.state;
-            chaddr = String.Copy(x.chaddr);
+            chaddr = x.chaddr;
             start = x.start;
         }
 

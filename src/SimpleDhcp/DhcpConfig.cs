@@ -13,7 +13,7 @@ namespace SolriTor.SimpleDhcp
         public List<byte[]> DnsCollection()
         {
             List<byte[]> dnsSet;
-            lock (_dnsSet)
+            lock (this)
             {
                 dnsSet = new List<byte[]>(_dnsSet);
             }

@@ -216,7 +216,14 @@ namespace SolriTor.SimpleDhcp
 
         void Decline(DhcpPacket packet)
         {
-            Release(packet);
+            String key = packet.HardwareAddress();
+            int idx;
+            if (_cache.Exist(key, out idx))
+            {
+                /// the address is in use on the network: hold it until Recycle finds it expired
+                _cache.Release(key);
+                _cache.Allocate("declined:" + idx, idx);
+            }
         }
 
         void Release(DhcpPacket packet)

@@ -162,6 +162,11 @@ namespace SolriTor.SimpleDhcp
                 }
                 catch (SocketException ex)
                 {
+                    if (ex.SocketErrorCode == SocketError.ConnectionReset)
+                    {
+                        loger.Instance.Error("SimpleDhcp main loop SocketException: " + ex.Message);
+                        continue;
+                    }
                     loger.Instance.Debug("SimpleDhcp main loop exit, SocketException: " + ex.Message);
                     break;
                 }
@@ -173,7 +178,7 @@ namespace SolriTor.SimpleDhcp
                 catch (Exception ex)
                 {
                     loger.Instance.Error("SimpleDhcp main loop unknown error: " + ex.Message);
-                    break;
+                    continue;
                 }
             }
 
