@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using Microsoft.Win32;
 using NativeWifi;
@@ -31,7 +32,6 @@ namespace SolriTor
         {
             try
             {
-                wlanClient = new WlanClient();
                 checkIpTimer = new System.Timers.Timer();
                 checkIpTimer.Interval = interval;
                 checkIpTimer.AutoReset = true;
@@ -40,6 +40,7 @@ namespace SolriTor
                 {
                     checkIpTask();
                 });
+                wlanClient = new WlanClient();
             }
             catch (System.Exception e)
             {
@@ -51,7 +52,7 @@ namespace SolriTor
 
         static void checkIpTask()
         {
-            checkTime--;
+            Interlocked.Decrement(ref checkTime);
 
             if (hostNetworkInfo == null)
             {
@@ -73,7 +74,7 @@ namespace SolriTor
                     else
                     {
                         checkIpTimer.AutoReset = false;
-                        checkTime = 200;
+                        Interlocked.Exchange(ref checkTime, 200);
                         checkIpTimer.Stop();
                     }
                 }
@@ -400,12 +401,13 @@ namespace SolriTor
                             hostNetworkInfo.IsWifiDirectAp = true;
                             loggers.loger.Instance.Error("start wifiDirect ap,hostNetworkInfo.IsWifiDirectAp-co:" + hostNetworkInfo.IsWifiDirectAp);
                             hostNetworkInfo.Name = ssid;
-                            errCode = 0;
                             EnableWifiDirect(ssid, pass);
+                            errCode = 0;
                         }
-                        catch (System.Exception)
+                        catch (System.Exception e)
                         {
                             isConnectSuccess = false;
+                            loggers.loger.Instance.Error("start wifiDirect ap error: " + e.Message);
                         }
                     }
                 }
@@ -443,7 +445,7 @@ namespace SolriTor
             if (checkIpTimer != null)
             {
                 checkIpTimer.Stop();
-                checkTime = 200;
+                Interlocked.Exchange(ref checkTime, 200);
             }
 
             /*
@@ -542,10 +544,15 @@ namespace SolriTor
             if (process != null)
             {
                 StreamReader sr = new StreamReader(process.StandardOutput.BaseStream, Encoding.Default);
-                process.WaitForExit(10000);
+                Task<string> reading = sr.ReadToEndAsync();
+                if (!process.WaitForExit(10000))
+                {
+                    process.Kill();
+                }
+                process.WaitForExit();
 
                 int exitCode = process.ExitCode;
-                output = sr.ReadToEnd();
+                output = reading.Result;
                 sr.Close();
                 process.Close();
 
@@ -994,7 +1001,7 @@ namespace SolriTor
                          * Modify settings of the PnPCapabilities value.
                          */
                         RegistryKey key = null;
-                        bool isKeyOpen = OpenRegistryKeyForManagerNic("00" + Id, out key);
+                        bool isKeyOpen = OpenRegistryKeyForManagerNic(Id.PadLeft(4, '0'), out key);
                         if (!isKeyOpen)
                         {
                             loggers.loger.Instance.Debug("OpenRegistryKeyForManagerNic failed or not exsist");

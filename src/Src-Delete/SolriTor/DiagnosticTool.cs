@@ -55,7 +55,7 @@ namespace SolriTor
                 string[] names = output.Split(new char[] { '\r', '\n' });
                 foreach (string n in names)
                 {
-                    if (n.Equals(name))
+                    if (n.Equals(name, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }

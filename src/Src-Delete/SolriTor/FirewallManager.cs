@@ -10,8 +10,7 @@ namespace SolriTor
         private static readonly int[] _allowedPorts = new[] { 31637, 9876, 21735 };
         private static readonly int[] _allowdedUdpPorts = new[] { 67, 68, 21346, 8878, 8879 };
         //init firewall policy
-        private INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(
-                Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+        private INetFwPolicy2 firewallPolicy = null;
         //constructor
        public FirewallManager() {
             try

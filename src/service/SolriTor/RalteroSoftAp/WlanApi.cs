@@ -189,5 +189,8 @@ namespace RalteroSoftAp
 
         [DllImport("wlanapi.dll")]
         public static extern UInt32 WlanHostedNetworkQueryProperty(IntPtr hClientHandle, WLAN_HOSTED_NETWORK_OPCODE OpCode, out UInt32 pdwDataSize, out IntPtr ppvData, out WLAN_OPCODE_VALUE_TYPE pWlanOpcodeValueType, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern void WlanFreeMemory(IntPtr pMemory);
     }
 }

@@ -203,9 +203,11 @@ namespace RalteroSoftAp{
 				}
 				IntPtr ptSize = IntPtr.Zero;
 				UInt32 resultCode = WlanApi.WlanHostedNetworkQueryStatus(_wlanHandle, out ptSize, IntPtr.Zero);
-				status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(ptSize, typeof(WLAN_HOSTED_NETWORK_STATUS));
 				if(resultCode!=(uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS){
 					loger.Instance.Error("WlanHostedNetworkQueryStatus failed: "+resultCode);
+				}else{
+					status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(ptSize, typeof(WLAN_HOSTED_NETWORK_STATUS));
+					WlanApi.WlanFreeMemory(ptSize);
 				}
 			}catch(Exception ex){
 				loger.Instance.Error("WlanHostedNetworkQueryStatus error: "+ex.Message);
@@ -225,9 +227,11 @@ namespace RalteroSoftAp{
 				UInt32 nSize = 0;
 				WLAN_OPCODE_VALUE_TYPE wlan_opcode_value_type;
 				UInt32 resultCode = WlanApi.WlanHostedNetworkQueryProperty(_wlanHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, out nSize, out opCodePtr, out wlan_opcode_value_type, IntPtr.Zero);
-				property = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(opCodePtr, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
 				if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
 					Console.WriteLine("WlanHostedNetworkForceStart failed: " + resultCode + "--");
+				} else {
+					property = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(opCodePtr, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
+					WlanApi.WlanFreeMemory(opCodePtr);
 				}
 			}catch(Exception ex){
 				loger.Instance.Error("WlanHostedNetworkQueryStatus failed: "+ex.Message);
