@@ -103,11 +103,13 @@ namespace SolriTor
         {
             try
             {
-                ServiceController service = new ServiceController("SolriTor");
-                if (service.Status != ServiceControllerStatus.Running)
+                using (ServiceController service = new ServiceController("SolriTor"))
                 {
-                    loger.Instance.Debug("SolriTor not running");
-                    return;
+                    if (service.Status != ServiceControllerStatus.Running)
+                    {
+                        loger.Instance.Debug("SolriTor not running");
+                        return;
+                    }
                 }
             }
             catch
@@ -137,11 +139,13 @@ namespace SolriTor
             result = null;
             try
             {
-                ServiceController service = new ServiceController("SolriTor");
-                if (service.Status != ServiceControllerStatus.Running)
+                using (ServiceController service = new ServiceController("SolriTor"))
                 {
-                    loger.Instance.Debug("SolriTor not running");
-                    return CMD_RESULT_NO_SERVICE;
+                    if (service.Status != ServiceControllerStatus.Running)
+                    {
+                        loger.Instance.Debug("SolriTor not running");
+                        return CMD_RESULT_NO_SERVICE;
+                    }
                 }
             }
             catch
@@ -154,25 +158,22 @@ namespace SolriTor
             ev.Reset();
             JObject output = null;
             bool cmdResult = false;
-            bool timeouted = true;
             ThreadPool.QueueUserWorkItem((obj) => {
                 bool sent = SendCmd(cmd, out output);
                 cmdResult = sent;
-                timeouted = false;
                 ev.Set();
             });
 
-            ev.WaitOne(CMD_TIMEOUT, false);
+            bool timeouted = !ev.WaitOne(CMD_TIMEOUT, false);
+            if (timeouted)
+            {
+                // the worker may still read from this connection: close it, so that it can't take the next command's reply
+                CloseConnection();
+                return CMD_RESULT_TIMEOUT;
+            }
             if (!cmdResult)
             {
-                if (timeouted)
-                {
-                    result_idx = CMD_RESULT_TIMEOUT;
-                }
-                else
-                {
-                    result_idx = CMD_RESULT_ERR;
-                }
+                result_idx = CMD_RESULT_ERR;
             }
 
             result = output;
@@ -328,6 +329,7 @@ namespace SolriTor
             catch (Exception ex)
             {
                 loger.Instance.Error(ex.Message);
+                return CMD_RESULT_INVALID;
             }
 
             return CMD_RESULT_OK;
@@ -371,7 +373,7 @@ namespace SolriTor
 
             JObject result;
             int ret = ExecuteCmd(cmd, out result);
-            if (ret == CMD_RESULT_OK)
+            if (ret == CMD_RESULT_OK && (int?)result[CmdServer.RESULT_KEY] == CmdServer.RESULT_OK)
             {
                 return true;
             }
@@ -427,6 +429,7 @@ namespace SolriTor
             }
             catch (Exception)
             {
+                return CMD_RESULT_INVALID;
             }
 
             return CMD_RESULT_OK;

@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace System.ServiceProcess
 {
-    public class ServiceController
+    public class ServiceController : System.ComponentModel.Component
     {
         private string name;
 

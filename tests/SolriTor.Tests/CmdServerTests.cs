@@ -203,6 +203,44 @@ namespace SolriTor.Tests
         }
 
         [Fact]
+        public void CmdClientSetStaticIpGivesTheServiceResult()
+        {
+            // the ServiceController stand-in sees SolriTor running while a command line names mono-service.exe and SolriTor.exe
+            Process service = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"read x\" mono-service.exe SolriTor.exe") { UseShellExecute = false, RedirectStandardInput = true });
+            try
+            {
+                Assert.True(CmdClient.Instance.SetStaticIp("127.0.0.1", "lo"));
+                Assert.False(CmdClient.Instance.SetStaticIp("127.0.0.1", "no-such-nic"));
+            }
+            finally
+            {
+                service.Kill();
+                service.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void NetshOutputLargerThanThePipeIsRead()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "netsh"), "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\n");
+            Process.Start("chmod", "+x " + Path.Combine(dir, "netsh")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                string output;
+                Assert.True(ServiceUtil.RunNetshWithArgs("show", out output));
+                Assert.Equal(200000, output.Length);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
         public void SetDynamicIpForAMissingAdapterFails()
         {
             AssertResult(Send(new JObject { { CmdServer.CMD_KEY, CmdServer.CMD_SET_DYNAMIC_IP }, { CmdServer.INTERFACE_NAME_KEY, "no-such-nic" } }),

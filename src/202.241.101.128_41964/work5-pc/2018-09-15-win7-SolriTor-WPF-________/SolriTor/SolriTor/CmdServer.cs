@@ -327,7 +327,12 @@ namespace SolriTor
                 try
                 {
                     byte[] buf = new byte[PKT_LEN];
-                    int readBytes = stream.Read(buf, 0, PKT_LEN);
+                    int readBytes = 0;
+                    int n;
+                    while (readBytes < PKT_LEN && (n = stream.Read(buf, readBytes, PKT_LEN - readBytes)) > 0)
+                    {
+                        readBytes += n;
+                    }
                     if (readBytes <= 0)
                     {
                         client.Close();
