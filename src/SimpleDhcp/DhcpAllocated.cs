@@ -41,7 +41,7 @@ namespace SolriTor.SimpleDhcp
 
         public Boolean IsExpired(int idx, DateTime now)
         {
-            if ((now - _pool[idx].start).TotalMilliseconds >= 3660000)
+            if ((now - _pool[idx].start).TotalMilliseconds >= DhcpConfigure.DEFAULT_RECYCLE_INTERVAL)
             {
                 return true;
             }

@@ -57,7 +57,7 @@ namespace SolriTor.SimpleDhcp
         {
             if (options == null || options.Count < 1)
             {
-                Forward(new byte[] { 255 }, 1);
+                Forward(new byte[] { (byte)OptionType.END }, 1);
 
                 return;
             }
@@ -66,11 +66,11 @@ namespace SolriTor.SimpleDhcp
             foreach (DhcpOption op in options.Values)
             {
                 Forward(new byte[] { op.code }, 1);
-                if (op.code == 0)
+                if (op.code == (byte)OptionType.PAD)
                 {
                     continue;
                 }
-                if (op.code == 255)
+                if (op.code == (byte)OptionType.END)
                 {
                     endFlag = true;
                     break;
@@ -82,7 +82,7 @@ namespace SolriTor.SimpleDhcp
 
             if (!endFlag)
             {
-                Forward(new byte[] { 255 }, 1);
+                Forward(new byte[] { (byte)OptionType.END }, 1);
             }
         }
 

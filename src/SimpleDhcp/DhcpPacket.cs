@@ -31,9 +31,9 @@ namespace SolriTor.SimpleDhcp
 
         public byte[] RequestedIp()
         {
-            if (options.ContainsKey(50))
+            if (options.ContainsKey((byte)OptionType.REQUEST_IP_ADDRESS))
             {
-                DhcpOption dhcpOption = options[50];
+                DhcpOption dhcpOption = options[(byte)OptionType.REQUEST_IP_ADDRESS];
                 if (dhcpOption.value != null && dhcpOption.value.Length == 4)
                 {
                     return dhcpOption.value;
@@ -45,9 +45,9 @@ namespace SolriTor.SimpleDhcp
 
         public byte[] ServerId()
         {
-            if (options.ContainsKey(54))
+            if (options.ContainsKey((byte)OptionType.SERVER_IDENTIFIER))
             {
-                DhcpOption dhcpOption = options[54];
+                DhcpOption dhcpOption = options[(byte)OptionType.SERVER_IDENTIFIER];
                 if (dhcpOption.value != null && dhcpOption.value.Length == 4)
                 {
                     return dhcpOption.value;
@@ -59,9 +59,9 @@ namespace SolriTor.SimpleDhcp
 
         public byte MessageType()
         {
-            if (options.ContainsKey(53))
+            if (options.ContainsKey((byte)OptionType.DHCP_MESSAGE_TYPE))
             {
-                DhcpOption dhcpOption = options[53];
+                DhcpOption dhcpOption = options[(byte)OptionType.DHCP_MESSAGE_TYPE];
                 if (dhcpOption.value != null && dhcpOption.value.Length > 0)
                 {
                     return dhcpOption.value[0];
@@ -73,9 +73,9 @@ namespace SolriTor.SimpleDhcp
 
         public byte[] LeaseTime()
         {
-            if( options.ContainsKey(51))
+            if( options.ContainsKey((byte)OptionType.IP_ADDRESS_LEASE_TIME))
             {
-                DhcpOption dhcpOption = options[51];
+                DhcpOption dhcpOption = options[(byte)OptionType.IP_ADDRESS_LEASE_TIME];
                 if(dhcpOption.value != null && dhcpOption.value.Length == 4)
                 {
                     return dhcpOption.value;
@@ -98,14 +98,14 @@ namespace SolriTor.SimpleDhcp
         public void AddEndOption()
         {
             DhcpOption o = new DhcpOption();
-            o.code = 255;
+            o.code = (byte)OptionType.END;
             AddOption(o);
         }
 
         public void AddMessageType(DhcpMessageType type)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 53;
+            o.code = (byte)OptionType.DHCP_MESSAGE_TYPE;
             o.len = 1;
             o.value = new byte[] { (byte)type };
             AddOption(o);
@@ -114,7 +114,7 @@ namespace SolriTor.SimpleDhcp
         public void AddSubnetMask(byte[] ip)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 1;
+            o.code = (byte)OptionType.SUBNET_MASK;
             o.len = (byte)ip.Length;
             o.value = ip;
 
@@ -124,7 +124,7 @@ namespace SolriTor.SimpleDhcp
         public void AddDns(byte[] ip)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 6;
+            o.code = (byte)OptionType.DNS;
             o.len = (byte)ip.Length;
             o.value = ip;
 
@@ -134,7 +134,7 @@ namespace SolriTor.SimpleDhcp
         public void AddServerIdentifier(byte[] ip)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 54;
+            o.code = (byte)OptionType.SERVER_IDENTIFIER;
             o.len = (byte)ip.Length;
             o.value = ip;
 
@@ -144,7 +144,7 @@ namespace SolriTor.SimpleDhcp
         public void AddLeaseTime(byte[] octets)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 51;
+            o.code = (byte)OptionType.IP_ADDRESS_LEASE_TIME;
             o.len = (byte)octets.Length;
             o.value = octets;
 
@@ -154,7 +154,7 @@ namespace SolriTor.SimpleDhcp
         public void AddRouter(byte[] octets)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 3;
+            o.code = (byte)OptionType.ROUTER;
             o.len = (byte)octets.Length;
             o.value = octets;
 

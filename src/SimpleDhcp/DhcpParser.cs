@@ -70,11 +70,11 @@ namespace SolriTor.SimpleDhcp
             {
                 DhcpOption o = new DhcpOption();
                 o.code = Forward(1)[0];
-                if (o.code == 0)
+                if (o.code == (byte)OptionType.PAD)
                 {
                     continue;
                 }
-                if (o.code == 255)
+                if (o.code == (byte)OptionType.END)
                 {
                     break;
                 }

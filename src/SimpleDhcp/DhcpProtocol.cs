@@ -53,7 +53,7 @@ namespace SolriTor.SimpleDhcp
             }
             else
             {
-                idx = -1;
+                idx = AddressPool.INVALID_INDEX;
                 foreach (byte[] ip in ips)
                 {
                     if (_cache.IsFree(ip[3], key))
@@ -63,13 +63,13 @@ namespace SolriTor.SimpleDhcp
                     }
                 }
 
-                if (idx == -1 && !_cache.Exist(key, out idx))
+                if (idx == AddressPool.INVALID_INDEX && !_cache.Exist(key, out idx))
                 {
                     idx = _cache.GetFree();
                 }
             }
 
-            if (idx == -1)
+            if (idx == AddressPool.INVALID_INDEX)
             {
                 loger.Instance.Error("can't offer ip.");
                 return null;
@@ -157,7 +157,7 @@ namespace SolriTor.SimpleDhcp
         DhcpPacket Request(DhcpPacket packet)
         {
             String key = packet.HardwareAddress();
-            int idx = -1;
+            int idx = AddressPool.INVALID_INDEX;
 
             byte[] serverId = packet.ServerId();
             if (serverId != null && !BytesEqual(serverId, Config.Host))
@@ -189,7 +189,7 @@ namespace SolriTor.SimpleDhcp
 
             if (!cacheFound)
             {
-                idx = -1;
+                idx = AddressPool.INVALID_INDEX;
                 /// 按照指定的地址分配
                 foreach (byte[] ip in ips)
                 {
@@ -203,7 +203,7 @@ namespace SolriTor.SimpleDhcp
             }
 
             /// 没有可用IP
-            if (idx == -1)
+            if (idx == AddressPool.INVALID_INDEX)
             {
                 loger.Instance.Info("can't allocated requested ip.");
                 return Nak(packet);
@@ -255,7 +255,7 @@ namespace SolriTor.SimpleDhcp
         {
             dest.htype = src.htype;
             dest.hlen = src.hlen;
-            dest.op = 2;
+            dest.op = (byte)BootOpType.REPLY;
             dest.xid = src.xid;
             dest.yiaddr = yiaddr;
             dest.chaddr = src.chaddr;
@@ -342,7 +342,7 @@ namespace SolriTor.SimpleDhcp
                 return null;
             }
 
-            if (packet.header.op != 1)
+            if (packet.header.op != (byte)BootOpType.REQUEST)
             {
                 loger.Instance.Error("wrong request type");
                 return null;
