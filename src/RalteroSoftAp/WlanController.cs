@@ -63,10 +63,10 @@ namespace RalteroSoftAp{
 
 		protected DOT11_SSID getSsid(string ssid){
 			byte[] ssidBytes = Encoding.Default.GetBytes(ssid);
-			int ssidLength = ssidBytes.Length > 32 ? 32 : ssidBytes.Length;
+			int ssidLength = ssidBytes.Length > DOT11_SSID.DOT11_SSID_MAX_LENGTH ? DOT11_SSID.DOT11_SSID_MAX_LENGTH : ssidBytes.Length;
 			var ssidStruct = new DOT11_SSID {
 				uSSIDLength = (uint)ssidLength,
-				ucSSID = new byte[32]
+				ucSSID = new byte[DOT11_SSID.DOT11_SSID_MAX_LENGTH]
 			};
 			Buffer.BlockCopy (ssidBytes, 0, ssidStruct.ucSSID, 0, ssidLength);
 			return ssidStruct;

@@ -259,7 +259,7 @@ namespace SolriTor
 
             JObject result = null;
             int ret = ExecuteCmd(cmd, out result);
-            if(ret != 0)
+            if(ret != CMD_RESULT_OK)
             {
                 return ret;
             }
@@ -300,7 +300,7 @@ namespace SolriTor
 
                 JObject result = null;
                 int ret = ExecuteCmd(cmd, out result);
-                if(ret != 0)
+                if(ret != CMD_RESULT_OK)
                 {
                     return ret;
                 }
@@ -410,7 +410,7 @@ namespace SolriTor
 
                 JObject result = null;
                 int ret = ExecuteCmd(cmd, out result);
-                if(ret != 0)
+                if(ret != CMD_RESULT_OK)
                 {
                     return ret;
                 }

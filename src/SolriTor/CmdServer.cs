@@ -178,7 +178,7 @@ namespace SolriTor
                 }
                 else
                 {
-                    if (err == 19)
+                    if (err == (int)RalteroSoftAp.WLAN_HOSTED_NETWORK_REASON.wlan_hosted_network_reason_ap_start_failed)
                     {
                         jsonRetArgs.Add(RESULT_KEY, CmdServer.RESULT_ERR_FAILED_TO_START);
                         jsonRetArgs.Add(MSG_KEY, "driver failed to start hostednetwork. see /log/SolriTor.run");
