@@ -53,9 +53,9 @@ namespace RalteroSoftAp{
 		protected bool InitSetting(){
 			var pReserved1 = IntPtr.Zero;
 			WLAN_HOSTED_NETWORK_REASON hostedNetworkReason;
-			var resultPtr = WlanApi.WlanHostedNetworkInitSettings(_wlanHandle, out hostedNetworkReason , pReserved1);
-			if (resultPtr != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
-				loger.Instance.Error("WlanHostedNetworkInitSettings failed: " +resultPtr+"--"+ hostedNetworkReason);
+			var resultCode = WlanApi.WlanHostedNetworkInitSettings(_wlanHandle, out hostedNetworkReason , pReserved1);
+			if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
+				loger.Instance.Error("WlanHostedNetworkInitSettings failed: " +resultCode+"--"+ hostedNetworkReason);
 				return false;
 			}
 			return true;
@@ -78,10 +78,10 @@ namespace RalteroSoftAp{
 			WLAN_HOSTED_NETWORK_REASON failReason ;
 			IntPtr dataPtr = Marshal.AllocHGlobal(dwSize);
             Marshal.WriteInt32(dataPtr, data);
-			var resultPtr = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_enable, (uint)dwSize,dataPtr , out failReason,IntPtr.Zero);
+			var resultCode = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_enable, (uint)dwSize,dataPtr , out failReason,IntPtr.Zero);
 			Marshal.FreeHGlobal(dataPtr);
-			if (resultPtr != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
-				loger.Instance.Error("WlanHostedNetworkInitSettings SetEnabled failed: " +resultPtr+"--" + failReason);
+			if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
+				loger.Instance.Error("WlanHostedNetworkInitSettings SetEnabled failed: " +resultCode+"--" + failReason);
 				return false;
 			}
 			return true;
@@ -96,10 +96,10 @@ namespace RalteroSoftAp{
 			int dwSize = Marshal.SizeOf(settings);
 			IntPtr settingsPtr = Marshal.AllocHGlobal(dwSize);
 			Marshal.StructureToPtr(settings , settingsPtr, true);
-			var resultPtr = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle , WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, (uint)dwSize , settingsPtr,out failReason,IntPtr.Zero);
+			var resultCode = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle , WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, (uint)dwSize , settingsPtr,out failReason,IntPtr.Zero);
 			Marshal.FreeHGlobal(settingsPtr);
-			if (resultPtr != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
-				loger.Instance.Error("WlanHostedNetworkInitSettings setting failed: " +resultPtr+"--" + failReason);
+			if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
+				loger.Instance.Error("WlanHostedNetworkInitSettings setting failed: " +resultCode+"--" + failReason);
 				return false;
 			}
 			return true;
@@ -110,7 +110,7 @@ namespace RalteroSoftAp{
 			StringBuilder passPhrase = new StringBuilder(pass);
 			passPhrase.Append('\0');
 			UInt32 keyLength = (UInt32)Encoding.ASCII.GetByteCount(passPhrase.ToString());
-			var resultPtr = WlanApi.WlanHostedNetworkSetSecondaryKey(
+			var resultCode = WlanApi.WlanHostedNetworkSetSecondaryKey(
 				_wlanHandle,
 				keyLength,
 				passPhrase.ToString(),
@@ -119,8 +119,8 @@ namespace RalteroSoftAp{
 				out failReason,
 				IntPtr.Zero
 			);
-			if (resultPtr != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
-				loger.Instance.Error("WlanHostedNetworkSetSecondaryKey failed: " +resultPtr+"--"+ failReason);
+			if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
+				loger.Instance.Error("WlanHostedNetworkSetSecondaryKey failed: " +resultCode+"--"+ failReason);
 				return false;
 			}
 			return true;
@@ -129,10 +129,10 @@ namespace RalteroSoftAp{
         protected int StartHostedNetwork()
         {
             WLAN_HOSTED_NETWORK_REASON failReason;
-            UInt32 resultPtr = WlanApi.WlanHostedNetworkForceStart(_wlanHandle, out failReason, IntPtr.Zero);
-            if (resultPtr != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS)
+            UInt32 resultCode = WlanApi.WlanHostedNetworkForceStart(_wlanHandle, out failReason, IntPtr.Zero);
+            if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS)
             {
-                loger.Instance.Error("WlanHostedNetworkForceStart failed: " + resultPtr + "--" + failReason);
+                loger.Instance.Error("WlanHostedNetworkForceStart failed: " + resultCode + "--" + failReason);
                 return (int)failReason;
             }
             loger.Instance.Error("RalteroSoftAp StartHostedNetwork() SUCCESSED");
@@ -149,10 +149,10 @@ namespace RalteroSoftAp{
 					return false;
 				}
                 WLAN_HOSTED_NETWORK_REASON failReason ;
-                var resultPtr = WlanApi.WlanHostedNetworkForceStop(_wlanHandle, out failReason, IntPtr.Zero);
-                if (resultPtr!=(uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS)
+                var resultCode = WlanApi.WlanHostedNetworkForceStop(_wlanHandle, out failReason, IntPtr.Zero);
+                if (resultCode!=(uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS)
                 {
-                	loger.Instance.Error("WlanHostedNetworkForceStop failed: " +resultPtr+"--" + failReason);
+                	loger.Instance.Error("WlanHostedNetworkForceStop failed: " +resultCode+"--" + failReason);
 					return false;
                 }
 				loger.Instance.Info("RalteroSoftAp StopHostedNetwork SUCCESSED");
@@ -201,13 +201,13 @@ namespace RalteroSoftAp{
 				if(!OpenHandle()){
 					return new WlanStatus(status);
 				}
-				IntPtr ptSize = IntPtr.Zero;
-				UInt32 resultCode = WlanApi.WlanHostedNetworkQueryStatus(_wlanHandle, out ptSize, IntPtr.Zero);
+				IntPtr statusPtr = IntPtr.Zero;
+				UInt32 resultCode = WlanApi.WlanHostedNetworkQueryStatus(_wlanHandle, out statusPtr, IntPtr.Zero);
 				if(resultCode!=(uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS){
 					loger.Instance.Error("WlanHostedNetworkQueryStatus failed: "+resultCode);
 				}else{
-					status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(ptSize, typeof(WLAN_HOSTED_NETWORK_STATUS));
-					WlanApi.WlanFreeMemory(ptSize);
+					status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(statusPtr, typeof(WLAN_HOSTED_NETWORK_STATUS));
+					WlanApi.WlanFreeMemory(statusPtr);
 				}
 			}catch(Exception ex){
 				loger.Instance.Error("WlanHostedNetworkQueryStatus error: "+ex.Message);
@@ -223,15 +223,15 @@ namespace RalteroSoftAp{
 				if(!OpenHandle()){
 					return new WlanProperty(property);
 				}
-				IntPtr opCodePtr = IntPtr.Zero;
+				IntPtr settingsPtr = IntPtr.Zero;
 				UInt32 nSize = 0;
 				WLAN_OPCODE_VALUE_TYPE wlan_opcode_value_type;
-				UInt32 resultCode = WlanApi.WlanHostedNetworkQueryProperty(_wlanHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, out nSize, out opCodePtr, out wlan_opcode_value_type, IntPtr.Zero);
+				UInt32 resultCode = WlanApi.WlanHostedNetworkQueryProperty(_wlanHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, out nSize, out settingsPtr, out wlan_opcode_value_type, IntPtr.Zero);
 				if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
 					Console.WriteLine("WlanHostedNetworkForceStart failed: " + resultCode + "--");
 				} else {
-					property = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(opCodePtr, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
-					WlanApi.WlanFreeMemory(opCodePtr);
+					property = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(settingsPtr, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
+					WlanApi.WlanFreeMemory(settingsPtr);
 				}
 			}catch(Exception ex){
 				loger.Instance.Error("WlanHostedNetworkQueryStatus failed: "+ex.Message);

@@ -165,8 +165,8 @@ namespace SolriTor.SimpleDhcp
         {
             try
             {
-                DhcpParser paser = new DhcpParser(buf);
-                return paser.Parse();
+                DhcpParser parser = new DhcpParser(buf);
+                return parser.Parse();
             }
             catch
             {

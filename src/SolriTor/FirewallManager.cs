@@ -8,7 +8,7 @@ namespace SolriTor
     class FirewallManager
     {
         private static readonly int[] _allowedPorts = new[] { 31637, 9876, 21735 };
-        private static readonly int[] _allowdedUdpPorts = new[] { 67, 68, 21346, 8878, 8879 };
+        private static readonly int[] _allowedUdpPorts = new[] { 67, 68, 21346, 8878, 8879 };
         //init firewall policy
         private INetFwPolicy2 firewallPolicy = null;
         //constructor
@@ -181,9 +181,9 @@ namespace SolriTor
                     OpenPort(_allowedPorts[i], NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
                 }
 
-                for (int i = 0; i < _allowdedUdpPorts.Length; i++)
+                for (int i = 0; i < _allowedUdpPorts.Length; i++)
                 {
-                    OpenPort(_allowdedUdpPorts[i], NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP);
+                    OpenPort(_allowedUdpPorts[i], NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP);
                 }
             }
             catch (Exception err)
@@ -204,9 +204,9 @@ namespace SolriTor
                 {
                     ClosePort(_allowedPorts[i], NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
                 }
-                for (int i = 0; i < _allowdedUdpPorts.Length; i++)
+                for (int i = 0; i < _allowedUdpPorts.Length; i++)
                 {
-                    ClosePort(_allowdedUdpPorts[i], NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP);
+                    ClosePort(_allowedUdpPorts[i], NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP);
                 }
             }
             catch (Exception err)

@@ -732,12 +732,12 @@ namespace SolriTor
             return true;
         }
 
-        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string zip)
+        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string ipAddr)
         {
             try
             {
                 string ifName = ni.Name;
-                loggers.loger.Instance.Debug("GetRalteroIpSuccessByHlp() " + ifName + "," + zip);
+                loggers.loger.Instance.Debug("GetRalteroIpSuccessByHlp() " + ifName + "," + ipAddr);
                 var adapters = IpHlpApi.GetIPAdapters(IpHlpApi.FAMILY.AF_INET);
                 IpHlpApi.IP_ADAPTER_ADDRESSES addr = default(IpHlpApi.IP_ADAPTER_ADDRESSES);
                 for (int i = 0; i < adapters.Count; i++)
@@ -751,7 +751,7 @@ namespace SolriTor
                 foreach (IPAddress ip in results)
                 {
                     string ipStr = ip.ToString();
-                    if (ipStr == zip)
+                    if (ipStr == ipAddr)
                     {
                         return true;
                     }
@@ -765,7 +765,7 @@ namespace SolriTor
             }
         }
 
-        private static bool GetRalteroIPSuccess(NetworkInterface ni, string zip)
+        private static bool GetRalteroIPSuccess(NetworkInterface ni, string ipAddr)
         {
             foreach (UnicastIPAddressInformation ip in ni.GetIPProperties().UnicastAddresses)
             {
@@ -773,7 +773,7 @@ namespace SolriTor
                     if (ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     {
                         string Addr = ip.Address.ToString();
-                        if (Addr == zip)
+                        if (Addr == ipAddr)
                         { 
                             return true; 
                         }
@@ -808,7 +808,7 @@ namespace SolriTor
                 return false;
             }
 
-            bool isNeedChange = false;
+            bool isAlreadySet = false;
             foreach (UnicastIPAddressInformation ip2 in virtualWifi.GetIPProperties().UnicastAddresses)
             {
                if (ip2.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
@@ -816,12 +816,12 @@ namespace SolriTor
                     string Addr = ip2.Address.ToString();
                     if (Addr == ip)
                     {
-                        isNeedChange = true;
+                        isAlreadySet = true;
                         break;
                     }
                 }
             }
-            if (isNeedChange)
+            if (isAlreadySet)
             {
                 loggers.loger.Instance.Info(ip + " is already in virtual interface.");
                 return true;
@@ -1010,7 +1010,7 @@ namespace SolriTor
                         isKeyOpen = IsShutdownPowerDisabled(key);
                         if (isKeyOpen)
                         {
-                            SetPnpCapabilityRegitry(key);
+                            SetPnpCapabilityRegistry(key);
                             //Disable the network adapter.;
                             try
                             {
@@ -1092,7 +1092,7 @@ namespace SolriTor
             return false;
         }
 
-        private static bool SetPnpCapabilityRegitry(RegistryKey key)
+        private static bool SetPnpCapabilityRegistry(RegistryKey key)
         {
             try
             {

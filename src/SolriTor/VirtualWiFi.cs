@@ -42,7 +42,7 @@ namespace SolriTor
             return hot_spot_id;
         }
 
-        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string zip)
+        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string ipAddr)
         {
             try
             {
@@ -63,7 +63,7 @@ namespace SolriTor
                 foreach (IPAddress unicast in aip)
                 {
                     string addr = unicast.ToString();
-                    if (addr == zip)
+                    if (addr == ipAddr)
                     {
                         return true;
                     }
@@ -77,13 +77,13 @@ namespace SolriTor
             }
         }
 
-        public static bool GetRalteroIpSuccessByHlpEx(NetworkInterface nwFace, string zip)
+        public static bool GetRalteroIpSuccessByHlpEx(NetworkInterface nwFace, string ipAddr)
         {
             int retry = 3;
             bool bSuccess = false;
             while (retry > 0)
             {
-                if (GetRalteroIpSuccessByHlp(nwFace, zip))
+                if (GetRalteroIpSuccessByHlp(nwFace, ipAddr))
                 {
 
                     bSuccess = true;
