@@ -51,9 +51,8 @@ namespace RalteroSoftAp{
 		}
 
 		protected bool InitSetting(){
-			var pReserved1 = IntPtr.Zero;
 			WLAN_HOSTED_NETWORK_REASON hostedNetworkReason;
-			var resultCode = WlanApi.WlanHostedNetworkInitSettings(_wlanHandle, out hostedNetworkReason , pReserved1);
+			var resultCode = WlanApi.WlanHostedNetworkInitSettings(_wlanHandle, out hostedNetworkReason , IntPtr.Zero);
 			if (resultCode != (uint)WLANAPI_ERROR_CODE.ERROR_SUCCESS) {
 				loger.Instance.Error("WlanHostedNetworkInitSettings failed: " +resultCode+"--"+ hostedNetworkReason);
 				return false;

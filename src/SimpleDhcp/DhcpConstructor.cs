@@ -22,7 +22,7 @@ namespace SolriTor.SimpleDhcp
 
         protected void Forward(byte[] x, int count)
         {
-            data.AddRange(new List<byte>(x));
+            data.AddRange(x);
         }
 
         protected void ConstructHeader(DhcpHeader hdr)

@@ -60,10 +60,10 @@ namespace SolriTor.SimpleDhcp
             try
             {
                 StringBuilder hdrStr = new StringBuilder();
-                hdrStr.AppendFormat("Message type:{0:d}\r\n", (int)op);
-                hdrStr.AppendFormat("Hardward type:{0:d}\r\n", (int)htype);
-                hdrStr.AppendFormat("Hardward length:{0:d}\r\n", (int)hlen);
-                hdrStr.AppendFormat("Hops:{0:d}\r\n", (int)hops);
+                hdrStr.AppendFormat("Message type:{0:d}\r\n", op);
+                hdrStr.AppendFormat("Hardward type:{0:d}\r\n", htype);
+                hdrStr.AppendFormat("Hardward length:{0:d}\r\n", hlen);
+                hdrStr.AppendFormat("Hops:{0:d}\r\n", hops);
                 hdrStr.AppendFormat("Transaction ID:{0:d}\r\n", Bytes2HexString(xid, " "));
                 hdrStr.AppendFormat("Seconds elapsed:{0:d}\r\n", Bytes2HexString(secs, " "));
                 hdrStr.AppendFormat("Bootp flags:{0:d}\r\n", Bytes2HexString(flags, " "));

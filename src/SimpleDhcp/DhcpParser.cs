@@ -49,11 +49,8 @@ namespace SolriTor.SimpleDhcp
             hdr.giaddr = Forward(4); /// Relay agent IP address
             hdr.chaddr = Forward(16); /// Client hardware address.
 
-            byte[] sname = Forward(DhcpHeader.SNAME_LENGTH);
-            hdr.sname = sname;
-
-            byte[] file = Forward(128);
-            hdr.file = file;
+            hdr.sname = Forward(DhcpHeader.SNAME_LENGTH);
+            hdr.file = Forward(128);
 
             return hdr;
         }

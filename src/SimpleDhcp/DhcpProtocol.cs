@@ -283,7 +283,7 @@ namespace SolriTor.SimpleDhcp
             }
             else
             {
-                int period = System.Net.IPAddress.HostToNetworkOrder((int)(DhcpConfigure.DEFAULT_LEASE_TIME));
+                int period = System.Net.IPAddress.HostToNetworkOrder((int)DhcpConfigure.DEFAULT_LEASE_TIME);
                 dest.AddLeaseTime(BitConverter.GetBytes(period));
             }
         }

@@ -159,8 +159,7 @@ namespace SolriTor
             JObject output = null;
             bool cmdResult = false;
             ThreadPool.QueueUserWorkItem((obj) => {
-                bool sent = SendCmd(cmd, out output);
-                cmdResult = sent;
+                cmdResult = SendCmd(cmd, out output);
                 ev.Set();
             });
 

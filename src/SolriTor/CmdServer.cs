@@ -88,8 +88,6 @@ namespace SolriTor
 
         public static bool BytesToJObject(byte[] buf, out JObject json)
         {
-            JObject ret_json = new JObject();
-            MemoryStream ms = new MemoryStream(buf);
             int magic = BitConverter.ToInt32(buf, 0);
             if (magic != PRO_MAGIC)
             {

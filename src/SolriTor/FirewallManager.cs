@@ -41,8 +41,7 @@ namespace SolriTor
         //programe enable
         public bool OpenApp()
         {
-            string processPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-            string path = processPath;
+            string path = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             int p = path.LastIndexOf(@"\");
             path = path.Substring(0, p);
             string resultStr = path + @"\Zapya.exe";
@@ -99,8 +98,7 @@ namespace SolriTor
         //construct rule name by port and protocol
         private string GetRuleName(int port, NET_FW_IP_PROTOCOL_ protocol)
         {
-            string str = "raltero_" + protocol.ToString() + "_" + port;
-            return str;
+            return "raltero_" + protocol.ToString() + "_" + port;
         }
 
         private void AddRule(INetFwRule r)

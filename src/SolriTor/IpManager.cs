@@ -18,9 +18,7 @@ namespace SolriTor
 
         public static IpManager Create(string guid)
         {
-            System.Guid cr;
-            cr = GuidWrapper.Parse(guid);
-            ManagementObject mc = SearchEnabled(cr);
+            ManagementObject mc = SearchEnabled(GuidWrapper.Parse(guid));
             if (mc != null)
             {
                 return new IpManager(mc);

@@ -21,8 +21,7 @@ namespace SolriTor
             }
             try
             {
-                Guid g = new Guid(s);
-                return g;
+                return new Guid(s);
             }
             catch
             {
@@ -349,8 +348,7 @@ namespace SolriTor
 
         public static ManagementObject GetVirtualWifiMo()
         {
-            ManagementObject mo = GetDeviceManagementObject(MatchVirtualWifi, null);
-            return mo;
+            return GetDeviceManagementObject(MatchVirtualWifi, null);
         }
 
         public static Guid GetVirtualWifiAdapterId()

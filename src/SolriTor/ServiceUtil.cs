@@ -437,7 +437,7 @@ namespace SolriTor
         public static bool StopHostednetwork()
         {
             bool isCloseSuccess = true;
-            if (hostNetworkInfo.IsWifiDirectAp == true)
+            if (hostNetworkInfo.IsWifiDirectAp)
             {
                 ServiceUtil.DisableWifiDirect();
             }
@@ -530,7 +530,7 @@ namespace SolriTor
         {
             output = "";
             bool ret = false;
-            loggers.loger.Instance.Info(string.Format("Execute: netsh {0}", args != null ? args : null));
+            loggers.loger.Instance.Info(string.Format("Execute: netsh {0}", args));
             ProcessStartInfo psi = new ProcessStartInfo()
             {
                 FileName = "netsh",
@@ -556,7 +556,7 @@ namespace SolriTor
                 sr.Close();
                 process.Close();
 
-                ret = exitCode == 0 ? true : false;
+                ret = exitCode == 0;
             }
             loggers.loger.Instance.Info("Execute: end");
             return ret;
@@ -606,8 +606,7 @@ namespace SolriTor
             loggers.loger.Instance.Debug("check " + face.Name + ", " + mac);
             if (mac == hostNetworkInfo.Mac)
             {
-                bool isRealWifi = IsRealWifiAdapter(face);
-                if (isRealWifi)
+                if (IsRealWifiAdapter(face))
                 {
                     //can not be virtual wifi
                     return false;
@@ -905,7 +904,7 @@ namespace SolriTor
                     {
                         if (op == 1)
                         {
-                            face.Autoconf = val > 0 ? true : false;
+                            face.Autoconf = val > 0;
                             return true;
                         }
                         loggers.loger.Instance.Debug("unknown op code :" + op);
@@ -1007,8 +1006,7 @@ namespace SolriTor
                             loggers.loger.Instance.Debug("OpenRegistryKeyForManagerNic failed or not exsist");
                             continue;
                         }
-                        isKeyOpen = IsShutdownPowerDisabled(key);
-                        if (isKeyOpen)
+                        if (IsShutdownPowerDisabled(key))
                         {
                             SetPnpCapabilityRegistry(key);
                             //Disable the network adapter.;
