@@ -160,10 +160,8 @@ namespace SolriTor
                 string ssid = (string)(packetArg[SSID_KEY]);
                 string pass = (string)(packetArg[PASS_KEY]);
                 int err = 0;
-                {
-                    loggers.loger.Instance.Info("cmd: start hostspot");
-                    success = ServiceUtil.StartHostednetwork(ssid, pass, out err);
-                }
+                loggers.loger.Instance.Info("cmd: start hostspot");
+                success = ServiceUtil.StartHostednetwork(ssid, pass, out err);
 
                 if (success)
                 {
@@ -191,10 +189,8 @@ namespace SolriTor
             }
             else if (cmd == CMD_STOP_HOTSPOT)
             {
-                {
-                    loggers.loger.Instance.Info("cmd: stop hostspot");
-                    success = ServiceUtil.StopHostednetwork();
-                }
+                loggers.loger.Instance.Info("cmd: stop hostspot");
+                success = ServiceUtil.StopHostednetwork();
                 jsonRetArgs.Add(RESULT_KEY, success ? RESULT_OK : RESULT_ERR);
                 if (success)
                 {
